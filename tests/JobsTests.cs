@@ -1,0 +1,120 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace caltavex.Tests
+{
+    // A real pyftpdlib server on a free loopback port, serving a temp root that holds /pub.
+    public sealed class FtpServer : IDisposable
+    {
+        public readonly string Root = TempFolder();
+        public readonly string Host;
+        readonly Process server;
+
+        public FtpServer()
+        {
+            Directory.CreateDirectory(Path.Combine(Root, "pub", "docs"));
+            foreach (var name in new[] { "a.txt", "b.txt", "c.csv", "docs/x.txt", "docs/y.dat" })
+                File.WriteAllText(Path.Combine(Root, "pub", name), "content of " + name);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            Host = "127.0.0.1:" + port;
+            server = StartServer("-m pyftpdlib -i 127.0.0.1 -p " + port + " -w -d " + Root + " -u bob -P secret", port);
+        }
+
+        public static string TempFolder()
+        {
+            // Main splits the command line on "-": no name the tests pass may hold one.
+            var folder = Path.Combine(Path.GetTempPath(), "caltavex" + Path.GetRandomFileName().Replace(".", ""));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        public static Process StartServer(string arguments, int port)
+        {
+            var process = Process.Start(new ProcessStartInfo("/usr/bin/python3", arguments) { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true });
+            process.BeginErrorReadLine();
+            process.BeginOutputReadLine();
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return process; }
+                catch (SocketException) { Thread.Sleep(100); }
+            }
+            process.Kill();
+            throw new InvalidOperationException("server on port " + port + " did not start");
+        }
+
+        public void Dispose()
+        {
+            server.Kill();
+            server.WaitForExit();
+        }
+    }
+
+    public class JobsTests : IClassFixture<FtpServer>
+    {
+        readonly FtpServer ftp;
+        readonly string work = FtpServer.TempFolder();
+
+        public JobsTests(FtpServer ftp)
+        {
+            this.ftp = ftp;
+        }
+
+        // Runs caltavex.exe with the command line a user types, from a temp working folder.
+        string Run(string arguments)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "caltavex.exe");
+            var onMono = Path.DirectorySeparatorChar == '/';
+            var info = new ProcessStartInfo(onMono ? "mono" : exe, (onMono ? exe + " " : "") + arguments)
+            {
+                UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8, WorkingDirectory = work
+            };
+            using (var process = Process.Start(info))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                Assert.Equal(0, process.ExitCode);
+                return output;
+            }
+        }
+
+        [Fact]
+        public void UploadMakesTheRemoteFolderAndStoresTheFile()
+        {
+            File.WriteAllBytes(Path.Combine(work, "file.txt"), Encoding.UTF8.GetBytes("uploaded bytes\n"));
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r incoming/file.txt -o u");
+            Assert.Contains("Uploaded.", output);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(work, "file.txt")), File.ReadAllBytes(Path.Combine(ftp.Root, "incoming", "file.txt")));
+        }
+
+        [Fact]
+        public void UploadOfAMissingLocalFilePrintsError()
+        {
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l missing.txt -r missing/missing.txt -o u");
+            Assert.Contains("error: ", output);
+            Assert.DoesNotContain("Uploaded.", output);
+            Assert.False(File.Exists(Path.Combine(ftp.Root, "missing", "missing.txt")));
+        }
+
+        [Fact]
+        public void WrongOrMissingParametersTransferNothing()
+        {
+            File.WriteAllText(Path.Combine(work, "file.txt"), "not to be sent");
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r wrong/file.txt -o x");
+            Assert.Contains("error: wrong parameters", output);
+            output = Run("-h " + ftp.Host + " -u bob -l file.txt -r nopass/file.txt -o u");
+            Assert.Contains("Faltan parámetros para subir el archivo. Verifique los datos mostrados.", output);
+            Assert.False(Directory.Exists(Path.Combine(ftp.Root, "wrong")));
+            Assert.False(Directory.Exists(Path.Combine(ftp.Root, "nopass")));
+        }
+    }
+}
