@@ -125,8 +125,8 @@ namespace caltavex
 
             string localFolder1 = "";
             localFolder1 = localFolder;
-            if (!localFolder1.EndsWith("\\"))
-                localFolder1 += "\\";
+            if (!localFolder1.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                localFolder1 += Path.DirectorySeparatorChar;
             if (!Directory.Exists(localFolder1))
                 Directory.CreateDirectory(localFolder1);
             string sFileDestination = "";
@@ -182,8 +182,8 @@ namespace caltavex
                                 {
                                     sFileSource = sFolder + sItemName;
                                     sFileDestination = localFolder1;
-                                    if (!sFileDestination.EndsWith("\\"))
-                                        sFileDestination += "\\";
+                                    if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                                        sFileDestination += Path.DirectorySeparatorChar;
                                     sFileDestination += sItemName;
                                     if (!IsPathInFolder(localFolder1, sFileDestination))
                                     {
@@ -239,8 +239,8 @@ namespace caltavex
                                         Console.WriteLine("Folder: " + sFileItemExtension[0] + " - File name: " + subFiles[i].ToString() + ".");
                                         sFileSource = sSubFolder + subFiles[i].ToString();
                                         sFileDestination = localFolder1;
-                                        if (!sFileDestination.EndsWith("\\"))
-                                            sFileDestination += "\\";
+                                        if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                                            sFileDestination += Path.DirectorySeparatorChar;
                                         sFileDestination += subFiles[i].ToString();
                                         if (!IsPathInFolder(localFolder1, sFileDestination))
                                         {
@@ -295,8 +295,8 @@ namespace caltavex
                         Console.WriteLine("Downloading file " + sFName + "." + sFExtension + " via URL.");
                         sFileSource = sFolder + sFName + "." + sFExtension;
                         sFileDestination = localFolder1;
-                        if (!sFileDestination.EndsWith("\\"))
-                            sFileDestination += "\\";
+                        if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                            sFileDestination += Path.DirectorySeparatorChar;
                         sFileDestination = sFileDestination + sFName + "." + sFExtension;
                         if (!DownloadViaURL(sFileDestination, sFileSource))
                         {
@@ -335,8 +335,8 @@ namespace caltavex
             try
             {
                 string sBase = Path.GetFullPath(folder);
-                if (!sBase.EndsWith("\\"))
-                    sBase += "\\";
+                if (!sBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                    sBase += Path.DirectorySeparatorChar;
                 return Path.GetFullPath(path).StartsWith(sBase, StringComparison.OrdinalIgnoreCase);
             }
             catch (Exception)

@@ -116,5 +116,52 @@ namespace caltavex.Tests
             Assert.False(Directory.Exists(Path.Combine(ftp.Root, "wrong")));
             Assert.False(Directory.Exists(Path.Combine(ftp.Root, "nopass")));
         }
+
+        [Fact]
+        public void DownloadByWildcardFetchesTheMatchingFiles()
+        {
+            var local = Path.Combine(work, "out");
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l " + local + " -r /pub/*.txt -o d");
+            Assert.Contains("Downloaded.", output);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, Directory.GetFiles(local).Select(Path.GetFileName).OrderBy(name => name));
+            Assert.Equal("content of a.txt", File.ReadAllText(Path.Combine(local, "a.txt")));
+            Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(local, "b.txt")));
+        }
+
+        [Fact]
+        public void DownloadOfAFolderFetchesItsFiles()
+        {
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l out -r /pub/docs -o d");
+            Assert.Contains("Folder name: docs", output);
+            Assert.Equal("content of docs/x.txt", File.ReadAllText(Path.Combine(work, "out", "x.txt")));
+            Assert.Equal("content of docs/y.dat", File.ReadAllText(Path.Combine(work, "out", "y.dat")));
+        }
+
+        [Fact]
+        public void DownloadWithNoMatchPrintsError()
+        {
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l out -r /pub/zzz.txt -o d");
+            Assert.Contains("error: unable to download the file/folder /pub/zzz.txt", output);
+        }
+
+        [Fact]
+        public void DownloadFallsBackToHttpWhenFtpFails()
+        {
+            // No FTP on localhost:21, so the file comes from http://localhost/ (port 80, as root).
+            var http = FtpServer.StartServer("-m http.server 80 --bind 127.0.0.1 --directory " + ftp.Root, 80);
+            try
+            {
+                var output = Run("-h localhost -u bob -p secret -l out -r /pub/b.txt -o d");
+                Assert.Contains("Downloading file b.txt via URL.", output);
+                Assert.Equal("content of b.txt", File.ReadAllText(Path.Combine(work, "out", "b.txt")));
+                output = Run("-h localhost -u bob -p secret -l out -r /pub/none.txt -o d");
+                Assert.Contains("error: unable to download the file none.txt via URL.", output);
+            }
+            finally
+            {
+                http.Kill();
+                http.WaitForExit();
+            }
+        }
     }
 }
