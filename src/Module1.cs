@@ -18,7 +18,7 @@ namespace caltavex
         [STAThread]
         public static void Main()
         {
-            var sParametros = Strings.Split(Environment.CommandLine, "-");
+            var sParametros = Strings.Split(Environment.CommandLine, " -");
             string sHost = "";
             string sUser = "";
             string sPass = "";
@@ -30,32 +30,32 @@ namespace caltavex
             {
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "h", false) == 0)
                 {
-                    sHost = Strings.Trim(sParametros[lLoop].Substring(2));
+                    sHost = Strings.Trim(Strings.Mid(sParametros[lLoop], 3));
                 }
 
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "u", false) == 0)
                 {
-                    sUser = Strings.Trim(sParametros[lLoop].Substring(2));
+                    sUser = Strings.Trim(Strings.Mid(sParametros[lLoop], 3));
                 }
 
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "p", false) == 0)
                 {
-                    sPass = Strings.Trim(sParametros[lLoop].Substring(2));
+                    sPass = Strings.Trim(Strings.Mid(sParametros[lLoop], 3));
                 }
 
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "l", false) == 0)
                 {
-                    sFrom = Strings.Replace(Strings.Trim(sParametros[lLoop].Substring(2)), "\"", "");
+                    sFrom = Strings.Replace(Strings.Trim(Strings.Mid(sParametros[lLoop], 3)), "\"", "");
                 }
 
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "r", false) == 0)
                 {
-                    sTo = Strings.Replace(Strings.Trim(sParametros[lLoop].Substring(2)), "\"", "");
+                    sTo = Strings.Replace(Strings.Trim(Strings.Mid(sParametros[lLoop], 3)), "\"", "");
                 }
 
                 if (Operators.CompareString(Strings.Left(sParametros[lLoop], 1), "o", false) == 0)
                 {
-                    sOption = Strings.LCase(Strings.Trim(sParametros[lLoop].Substring(2)));
+                    sOption = Strings.LCase(Strings.Trim(Strings.Mid(sParametros[lLoop], 3)));
                 }
             }
 
@@ -178,7 +178,7 @@ namespace caltavex
                             var sFileItemExtension = Strings.Split(sItemName, ".");
                             if (isFile)
                             {
-                                if ((Operators.CompareString(Strings.LCase(sFileItemExtension[0]), Strings.LCase(sFName), false) == 0 | Operators.CompareString(sFName, "*", false) == 0) & (Operators.CompareString(Strings.LCase(sFileItemExtension[1]), Strings.LCase(sFExtension), false) == 0 | Operators.CompareString(sFExtension, "*", false) == 0))
+                                if ((Operators.CompareString(Strings.LCase(sFileItemExtension[0]), Strings.LCase(sFName), false) == 0 | Operators.CompareString(sFName, "*", false) == 0) & (Operators.CompareString(Strings.LCase(sFileItemExtension.Length > 1 ? sFileItemExtension[1] : ""), Strings.LCase(sFExtension), false) == 0 | Operators.CompareString(sFExtension, "*", false) == 0))
                                 {
                                     sFileSource = sFolder + sItemName;
                                     sFileDestination = localFolder1;
@@ -211,7 +211,7 @@ namespace caltavex
                             {
                                 Console.WriteLine("Folder name: " + sFileItemExtension[0]);
                                 string sSubFolder = "";
-                                sSubFolder = sFolder + sFileItemExtension[0];
+                                sSubFolder = sFolder + sItemName;
                                 if (!sSubFolder.EndsWith("/"))
                                     sSubFolder += "/";
                                 var subRequest = (FtpWebRequest)WebRequest.Create(new Uri(sSubFolder));
@@ -378,7 +378,7 @@ namespace caltavex
                 sFileSource1 = sFileSource;
                 sFileSource1 = Strings.Replace(sFileSource1, "public_html/", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
                 sFileSource1 = Strings.Replace(sFileSource1, "ftp://", "http://", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                sFileSource1 = Strings.Replace(sFileSource1, "ftp.", "www.", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
+                sFileSource1 = Strings.Replace(sFileSource1, "http://ftp.", "http://www.", 1, 1, Microsoft.VisualBasic.CompareMethod.Binary);
                 downloadClient.DownloadFile(sFileSource1, sFileDestination);
                 downloadClient.Dispose();
                 bRes = true;
@@ -430,7 +430,7 @@ namespace caltavex
                     request.UsePassive = true;
                     request.Credentials = new NetworkCredential(ftpUser, ftpPassword);
                     request.Method = "MKD";
-                    request.GetResponse();
+                    request.GetResponse().Close();
                     ProjectData.ClearProjectError();
                 }
 

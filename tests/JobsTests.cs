@@ -20,7 +20,7 @@ namespace caltavex.Tests
         public FtpServer()
         {
             Directory.CreateDirectory(Path.Combine(Root, "pub", "docs"));
-            foreach (var name in new[] { "a.txt", "b.txt", "c.csv", "docs/x.txt", "docs/y.dat" })
+            foreach (var name in new[] { "a.txt", "b.txt", "c.csv", "README", "docs/x.txt", "docs/y.dat" })
                 File.WriteAllText(Path.Combine(Root, "pub", name), "content of " + name);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -32,7 +32,7 @@ namespace caltavex.Tests
 
         public static string TempFolder()
         {
-            // Main splits the command line on "-": no name the tests pass may hold one.
+            // Main splits the command line on " -": no name the tests pass may hold that pair.
             var folder = Path.Combine(Path.GetTempPath(), "caltavex" + Path.GetRandomFileName().Replace(".", ""));
             Directory.CreateDirectory(folder);
             return folder;
@@ -91,9 +91,9 @@ namespace caltavex.Tests
         public void UploadMakesTheRemoteFolderAndStoresTheFile()
         {
             File.WriteAllBytes(Path.Combine(work, "file.txt"), Encoding.UTF8.GetBytes("uploaded bytes\n"));
-            var output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r incoming/file.txt -o u");
+            var output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r in-coming/file.txt -o u");
             Assert.Contains("Uploaded.", output);
-            Assert.Equal(File.ReadAllBytes(Path.Combine(work, "file.txt")), File.ReadAllBytes(Path.Combine(ftp.Root, "incoming", "file.txt")));
+            Assert.Equal(File.ReadAllBytes(Path.Combine(work, "file.txt")), File.ReadAllBytes(Path.Combine(ftp.Root, "in-coming", "file.txt")));
         }
 
         [Fact]
@@ -112,6 +112,8 @@ namespace caltavex.Tests
             var output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r wrong/file.txt -o x");
             Assert.Contains("error: wrong parameters", output);
             output = Run("-h " + ftp.Host + " -u bob -l file.txt -r nopass/file.txt -o u");
+            Assert.Contains("Faltan parámetros para subir el archivo. Verifique los datos mostrados.", output);
+            output = Run("-h " + ftp.Host + " -u bob -p secret -l file.txt -r");
             Assert.Contains("Faltan parámetros para subir el archivo. Verifique los datos mostrados.", output);
             Assert.False(Directory.Exists(Path.Combine(ftp.Root, "wrong")));
             Assert.False(Directory.Exists(Path.Combine(ftp.Root, "nopass")));
