@@ -5,8 +5,6 @@ using System.Linq;
 using System.Net;
 using Microsoft.VisualBasic;
 using Microsoft.VisualBasic.CompilerServices;
-using Conversions = Microsoft.VisualBasic.CompilerServices.Conversions;
-using ProjectData = Microsoft.VisualBasic.CompilerServices.ProjectData;
 
 namespace caltavex
 {
