@@ -283,10 +283,9 @@ namespace caltavex
                         bRes = false;
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
-                    ProjectData.SetProjectError(ex2);
-                    var ex = ex2;
+                    ProjectData.SetProjectError(ex);
                     Console.WriteLine("Unable to retriev list of files.");
                     if (Operators.CompareString(sFName, "", false) != 0 & Operators.CompareString(sFExtension, "", false) != 0)
                     {
@@ -316,10 +315,9 @@ namespace caltavex
                     ProjectData.ClearProjectError();
                 }
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex3);
-                var ex = ex3;
+                ProjectData.SetProjectError(ex);
                 bRes = false;
                 Console.WriteLine("error: " + ex.Message);
                 ProjectData.ClearProjectError();
@@ -354,10 +352,9 @@ namespace caltavex
                 downloadClient.Dispose();
                 bRes = true;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex1);
-                var ex = ex1;
+                ProjectData.SetProjectError(ex);
                 downloadClient.Dispose();
                 bRes = false;
                 ProjectData.ClearProjectError();
@@ -381,10 +378,9 @@ namespace caltavex
                 downloadClient.Dispose();
                 bRes = true;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                ProjectData.SetProjectError(ex1);
-                var ex = ex1;
+                ProjectData.SetProjectError(ex);
                 downloadClient.Dispose();
                 bRes = false;
                 ProjectData.ClearProjectError();
@@ -423,7 +419,6 @@ namespace caltavex
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    var wex = ex;
                     request = (FtpWebRequest)WebRequest.Create(targetFileName1);
                     request.UsePassive = true;
                     request.Credentials = new NetworkCredential(ftpUser, ftpPassword);
@@ -461,8 +456,7 @@ namespace caltavex
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                var wex = ex;
-                sError = wex.Message;
+                sError = ex.Message;
                 Console.WriteLine("error: " + sError);
                 bRes = false;
                 ProjectData.ClearProjectError();
