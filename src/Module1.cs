@@ -121,12 +121,10 @@ namespace caltavex
                 }
             }
 
-            string localFolder1 = "";
-            localFolder1 = localFolder;
-            if (!localFolder1.EndsWith(Path.DirectorySeparatorChar.ToString()))
-                localFolder1 += Path.DirectorySeparatorChar;
-            if (!Directory.Exists(localFolder1))
-                Directory.CreateDirectory(localFolder1);
+            if (!localFolder.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                localFolder += Path.DirectorySeparatorChar;
+            if (!Directory.Exists(localFolder))
+                Directory.CreateDirectory(localFolder);
             string sFileDestination = "";
             string sFileSource = "";
             try
@@ -179,11 +177,11 @@ namespace caltavex
                                 if ((Operators.CompareString(Strings.LCase(sFileItemExtension[0]), Strings.LCase(sFName), false) == 0 | Operators.CompareString(sFName, "*", false) == 0) & (Operators.CompareString(Strings.LCase(sFileItemExtension.Length > 1 ? sFileItemExtension[1] : ""), Strings.LCase(sFExtension), false) == 0 | Operators.CompareString(sFExtension, "*", false) == 0))
                                 {
                                     sFileSource = sFolder + sItemName;
-                                    sFileDestination = localFolder1;
+                                    sFileDestination = localFolder;
                                     if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
                                         sFileDestination += Path.DirectorySeparatorChar;
                                     sFileDestination += sItemName;
-                                    if (!IsPathInFolder(localFolder1, sFileDestination))
+                                    if (!IsPathInFolder(localFolder, sFileDestination))
                                     {
                                         Console.WriteLine("error: invalid file name " + sItemName + ".");
                                         continue;
@@ -236,11 +234,11 @@ namespace caltavex
                                     {
                                         Console.WriteLine("Folder: " + sFileItemExtension[0] + " - File name: " + subFiles[i].ToString() + ".");
                                         sFileSource = sSubFolder + subFiles[i].ToString();
-                                        sFileDestination = localFolder1;
+                                        sFileDestination = localFolder;
                                         if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
                                             sFileDestination += Path.DirectorySeparatorChar;
                                         sFileDestination += subFiles[i].ToString();
-                                        if (!IsPathInFolder(localFolder1, sFileDestination))
+                                        if (!IsPathInFolder(localFolder, sFileDestination))
                                         {
                                             Console.WriteLine("error: invalid file name " + subFiles[i].ToString() + ".");
                                             continue;
@@ -291,7 +289,7 @@ namespace caltavex
                     {
                         Console.WriteLine("Downloading file " + sFName + "." + sFExtension + " via URL.");
                         sFileSource = sFolder + sFName + "." + sFExtension;
-                        sFileDestination = localFolder1;
+                        sFileDestination = localFolder;
                         if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
                             sFileDestination += Path.DirectorySeparatorChar;
                         sFileDestination = sFileDestination + sFName + "." + sFExtension;
@@ -366,15 +364,13 @@ namespace caltavex
         public static bool DownloadViaURL(string sFileDestination, string sFileSource)
         {
             bool bRes;
-            string sFileSource1 = "";
             var downloadClient = new WebClient();
             try
             {
-                sFileSource1 = sFileSource;
-                sFileSource1 = Strings.Replace(sFileSource1, "public_html/", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                sFileSource1 = Strings.Replace(sFileSource1, "ftp://", "http://", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
-                sFileSource1 = Strings.Replace(sFileSource1, "http://ftp.", "http://www.", 1, 1, Microsoft.VisualBasic.CompareMethod.Binary);
-                downloadClient.DownloadFile(sFileSource1, sFileDestination);
+                sFileSource = Strings.Replace(sFileSource, "public_html/", "", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
+                sFileSource = Strings.Replace(sFileSource, "ftp://", "http://", 1, -1, Microsoft.VisualBasic.CompareMethod.Binary);
+                sFileSource = Strings.Replace(sFileSource, "http://ftp.", "http://www.", 1, 1, Microsoft.VisualBasic.CompareMethod.Binary);
+                downloadClient.DownloadFile(sFileSource, sFileDestination);
                 downloadClient.Dispose();
                 bRes = true;
             }
@@ -394,9 +390,7 @@ namespace caltavex
             bool bRes;
             string sAddress;
             string targetFileName1;
-            string fileToUpload1;
             sAddress = Strings.Trim((Operators.CompareString(Strings.Left(ftpAddress, 6), "ftp://", false) != 0 ? "ftp://" : "") + ftpAddress);
-            fileToUpload1 = fileToUpload;
             string sFinalAddress = "";
             sFinalAddress += Strings.Trim(sAddress);
             if (!ftpAddress.EndsWith("/") & !targetFileName.StartsWith("/"))
@@ -432,7 +426,7 @@ namespace caltavex
                 requestFileUpload.UsePassive = true;
                 requestFileUpload.Credentials = new NetworkCredential(ftpUser, ftpPassword);
                 requestFileUpload.Method = "STOR";
-                using (var fileStream = File.OpenRead(fileToUpload1))
+                using (var fileStream = File.OpenRead(fileToUpload))
                 {
                     using (var requestStream = requestFileUpload.GetRequestStream())
                     {
