@@ -166,7 +166,7 @@ namespace caltavex
                             }
                             else
                             {
-                                for (int i = 8, loopTo = item.Length - 1; i <= loopTo; i++)
+                                for (int i = 8; i <= item.Length - 1; i++)
                                     sItemName = string.Join(" ", sItemName, item[i]);
                             }
 
@@ -228,19 +228,19 @@ namespace caltavex
                                     }
                                 }
 
-                                for (int i = 0, loopTo1 = subFiles.Count - 1; i <= loopTo1; i++)
+                                for (int i = 0; i <= subFiles.Count - 1; i++)
                                 {
                                     if (Operators.CompareString(subFiles[i], ".", false) != 0 & Operators.CompareString(subFiles[i], "..", false) != 0 & subFiles[i].Contains("."))
                                     {
-                                        Console.WriteLine("Folder: " + sFileItemExtension[0] + " - File name: " + subFiles[i].ToString() + ".");
-                                        sFileSource = sSubFolder + subFiles[i].ToString();
+                                        Console.WriteLine("Folder: " + sFileItemExtension[0] + " - File name: " + subFiles[i] + ".");
+                                        sFileSource = sSubFolder + subFiles[i];
                                         sFileDestination = localFolder;
                                         if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
                                             sFileDestination += Path.DirectorySeparatorChar;
-                                        sFileDestination += subFiles[i].ToString();
+                                        sFileDestination += subFiles[i];
                                         if (!IsPathInFolder(localFolder, sFileDestination))
                                         {
-                                            Console.WriteLine("error: invalid file name " + subFiles[i].ToString() + ".");
+                                            Console.WriteLine("error: invalid file name " + subFiles[i] + ".");
                                             continue;
                                         }
                                         Console.WriteLine("Download file via FTP: " + sFileSource);
