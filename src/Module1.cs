@@ -95,12 +95,12 @@ namespace caltavex
         {
             bool bRes;
             bool bDownloaded = false;
-            var sDest = "";
-            sDest = Strings.Trim((Operators.CompareString(Strings.Left(ftpAddress, 6), "ftp://", false) != 0 ? "ftp://" : "") + ftpAddress);
+            var sAddress = "";
+            sAddress = Strings.Trim((Operators.CompareString(Strings.Left(ftpAddress, 6), "ftp://", false) != 0 ? "ftp://" : "") + ftpAddress);
             if (!remoteSource.StartsWith("/"))
                 remoteSource = "/" + remoteSource;
             string sFolder = "";
-            sFolder = Strings.Trim(sDest) + Strings.Mid(remoteSource, 1, Strings.InStrRev(remoteSource, "/"));
+            sFolder = Strings.Trim(sAddress) + Strings.Mid(remoteSource, 1, Strings.InStrRev(remoteSource, "/"));
             if (!sFolder.EndsWith("/"))
                 sFolder += "/";
             string sFile = "";
@@ -157,7 +157,7 @@ namespace caltavex
                         if (isFile | isFolder)
                         {
                             string sItemName = string.Empty;
-                            if (Strings.InStr(sDest, "mellatix") != 0)
+                            if (Strings.InStr(sAddress, "mellatix") != 0)
                             {
                                 if (Operators.CompareString(item[item.Count() - 1], "", false) != 0)
                                 {
@@ -171,10 +171,10 @@ namespace caltavex
                             }
 
                             sItemName = sItemName.Trim();
-                            var sFileItemExtension = Strings.Split(sItemName, ".");
+                            var sItemNameParts = Strings.Split(sItemName, ".");
                             if (isFile)
                             {
-                                if ((Operators.CompareString(Strings.LCase(sFileItemExtension[0]), Strings.LCase(sFName), false) == 0 | Operators.CompareString(sFName, "*", false) == 0) & (Operators.CompareString(Strings.LCase(sFileItemExtension.Length > 1 ? sFileItemExtension[1] : ""), Strings.LCase(sFExtension), false) == 0 | Operators.CompareString(sFExtension, "*", false) == 0))
+                                if ((Operators.CompareString(Strings.LCase(sItemNameParts[0]), Strings.LCase(sFName), false) == 0 | Operators.CompareString(sFName, "*", false) == 0) & (Operators.CompareString(Strings.LCase(sItemNameParts.Length > 1 ? sItemNameParts[1] : ""), Strings.LCase(sFExtension), false) == 0 | Operators.CompareString(sFExtension, "*", false) == 0))
                                 {
                                     sFileSource = sFolder + sItemName;
                                     sFileDestination = localFolder;
@@ -203,9 +203,9 @@ namespace caltavex
                                         bDownloaded = true;
                                 }
                             }
-                            else if (isFolder && Operators.CompareString(Strings.LCase(sFileItemExtension[0]), Strings.LCase(sFName), false) == 0)
+                            else if (isFolder && Operators.CompareString(Strings.LCase(sItemNameParts[0]), Strings.LCase(sFName), false) == 0)
                             {
-                                Console.WriteLine("Folder name: " + sFileItemExtension[0]);
+                                Console.WriteLine("Folder name: " + sItemNameParts[0]);
                                 string sSubFolder = "";
                                 sSubFolder = sFolder + sItemName;
                                 if (!sSubFolder.EndsWith("/"))
@@ -232,7 +232,7 @@ namespace caltavex
                                 {
                                     if (Operators.CompareString(subFiles[i], ".", false) != 0 & Operators.CompareString(subFiles[i], "..", false) != 0 & subFiles[i].Contains("."))
                                     {
-                                        Console.WriteLine("Folder: " + sFileItemExtension[0] + " - File name: " + subFiles[i] + ".");
+                                        Console.WriteLine("Folder: " + sItemNameParts[0] + " - File name: " + subFiles[i] + ".");
                                         sFileSource = sSubFolder + subFiles[i];
                                         sFileDestination = localFolder;
                                         if (!sFileDestination.EndsWith(Path.DirectorySeparatorChar.ToString()))
@@ -389,18 +389,18 @@ namespace caltavex
         {
             bool bRes;
             string sAddress;
-            string targetFileName1;
+            string sFolder;
             sAddress = Strings.Trim((Operators.CompareString(Strings.Left(ftpAddress, 6), "ftp://", false) != 0 ? "ftp://" : "") + ftpAddress);
             string sFinalAddress = "";
             sFinalAddress += Strings.Trim(sAddress);
             if (!ftpAddress.EndsWith("/") & !targetFileName.StartsWith("/"))
                 sFinalAddress += "/";
             sFinalAddress = Strings.Trim(sFinalAddress + targetFileName);
-            targetFileName1 = "";
-            targetFileName1 = Strings.Mid(sFinalAddress, 1, Strings.InStrRev(sFinalAddress, "/"));
+            sFolder = "";
+            sFolder = Strings.Mid(sFinalAddress, 1, Strings.InStrRev(sFinalAddress, "/"));
             try
             {
-                var request = (FtpWebRequest)WebRequest.Create(targetFileName1);
+                var request = (FtpWebRequest)WebRequest.Create(sFolder);
                 request.UsePassive = true;
                 request.Credentials = new NetworkCredential(ftpUser, ftpPassword);
                 request.Method = "NLST";
@@ -413,7 +413,7 @@ namespace caltavex
                 catch (Exception ex)
                 {
                     ProjectData.SetProjectError(ex);
-                    request = (FtpWebRequest)WebRequest.Create(targetFileName1);
+                    request = (FtpWebRequest)WebRequest.Create(sFolder);
                     request.UsePassive = true;
                     request.Credentials = new NetworkCredential(ftpUser, ftpPassword);
                     request.Method = "MKD";
